@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Microsoft.Scripting.Hosting;
+
+namespace SLPatcher
+{
+	/// <summary>
+	/// Width and height are set separately; ResizeGroupKey can only be read.
+	/// </summary>
+	public interface Resizable {
+		 double AdjustableWidth { set; get;}
+		 double AdjustableHeight { set; get;}
+		 object ResizeGroupKey { get; }
+	}
+}

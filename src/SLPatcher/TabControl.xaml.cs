@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using System.Windows;
+
+namespace SLPatcher
+{
+    public partial class TabControl : UserControl
+    {
+        public TabControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
