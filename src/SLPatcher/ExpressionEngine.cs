@@ -4,10 +4,8 @@ using System.Linq;
 
 using System.Windows.Resources;
 
-using Microsoft.Scripting.Hosting;
 
 
-using IronPython.Hosting;
 
 namespace SLPatcher
 {

@@ -12,12 +12,6 @@ using System.Windows.Interop;
 using System.Windows.Browser;
 using System.Windows.Resources;
 
-using IronPython;
-using Microsoft.Scripting;
-using Microsoft.Scripting.Silverlight;
-using IronPython.Hosting;
-using Microsoft.Scripting.Hosting;
-using IronPython.Runtime;
 using System.Xml.Serialization;
 
 namespace SLPatcher

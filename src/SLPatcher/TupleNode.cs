@@ -9,7 +9,6 @@ using System.Windows.Ink;
 using System.Windows.Resources;
 
 using System.Xml;
-using Microsoft.Scripting.Hosting;
 
 namespace SLPatcher
 {
