@@ -151,9 +151,7 @@ namespace SLPatcher
                 // Focus moving to a child such as the list keeps the popup open. Leaving the
                 // control entirely cancels with an empty entry and a null dictionary.
                 if (this.VisualDescendants().FirstOrDefault(elem => elem == FocusManager.GetFocusedElement()) == null) {
-                    Complete("", null);
-					IsEnabled = false;
-					FadeOut.Begin();
+                    EndEdit(src, e);
                 }
             };
 
@@ -250,7 +248,7 @@ namespace SLPatcher
             return node;
         }
         
-        public void Setup(CodeEntryClient c, string filter, double X, double Y, Dictionary<string, object> known, string cancelEntry = "", PostProcessNode action = null) {
+        public void Setup(CodeEntryClient c, string filter, double X, double Y, Dictionary<string, object> known = null, string cancelEntry = "", PostProcessNode action = null) {
             if (action == null)
                 action = PlacementPostProcess;
             WhenCanceled = cancelEntry;
@@ -269,6 +267,18 @@ namespace SLPatcher
             FadeIn.Begin();
         }
         
+        /// <summary>
+        /// Cancels an open entry with an empty entry and a null dictionary; does nothing when no
+        /// entry is open.
+        /// </summary>
+        public void EndEdit(object sender, RoutedEventArgs e) {
+            if (!IsEnabled)
+                return;
+            Complete("", null);
+            IsEnabled = false;
+            FadeOut.Begin();
+        }
+
         private IEnumerable<string> FilterList(string path, string filter) {
             // Matches the path prefix plus a case-insensitive substring of filter. OrderBy is
             // stable and the second call takes precedence, so match position sorts first. Among

@@ -23,9 +23,9 @@ namespace SLPatcher
         /// <summary>
         /// The content must implement ExpressionBuilder, because BuildExpression casts child 0.
         /// </summary>
-        public DetachableExpr(string socket, bool oo, UIElement content) : this() {
+        public DetachableExpr(string socket, bool attach, UIElement content) : this() {
             backSocketLabel = socket;
-            outOfOrder = oo;
+            outOfOrder = attach;
             ExprHolder.Children.Add(content);
         }
 

@@ -11,6 +11,11 @@ namespace SLPatcher
 		public Canvas parentCanvas;
 
 		/// <summary>
+		/// The output socket given to the constructor; null while a cable is dragged from an input.
+		/// </summary>
+		public PatchSocket OutputSocket { get; private set; }
+
+		/// <summary>
 		/// Either endpoint moving, including through a binding, redraws the curve.
 		/// </summary>
 		private static void ConnectionMoved(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -93,6 +98,7 @@ namespace SLPatcher
 		public PatchCable(PatchSocket input, PatchSocket output)
 		{
 			InitializeComponent();
+			OutputSocket = output;
 
 			// Either socket may be null while a cable is being dragged. The missing end then takes
 			// the other end's point, so the curve starts with zero length.

@@ -330,7 +330,9 @@ namespace SLPatcher
                                 // reparsed with the same Tags, which rebuilds the node unchanged.
                                 node = MainPage.Singleton.ParseFromExpression(editString, Tags);
                             }
-                            foreach (var socket in Tags.OfType<PatchSocket>())
+                            // Tags now holds only what the edit dropped: the parse took out every
+                            // element it reused.
+                            foreach (var socket in Tags.Values.OfType<ElementHolder>().Select(h => h.ptr).OfType<PatchSocket>())
                             {
                                 RemoveCables(socket);
                             }
@@ -346,7 +348,7 @@ namespace SLPatcher
                                 }
                             }
                             //Reparent
-                            List<UIElement> temp = node.RootNode.Tokens.Children.ToList();
+                            List<UIElement> temp = node.RootNode.Tokens.Children.Cast<UIElement>().ToList();
                             node.RootNode.Tokens.Children.Clear();
                             foreach (UIElement elt in temp) {
                                 oldNode.RootNode.Tokens.Children.Add(elt);

@@ -47,7 +47,7 @@ namespace SLPatcher{
 		
 		// events
 		public event ConnectionChangeHandler ConnectionChange;
-		public void UpdateConnections(bool isConnect) {
+		public void UpdateConnections(bool isConnect = false) {
 			if (ConnectionChange != null) {
 				ConnectionChange(this, isConnect);
 			}
