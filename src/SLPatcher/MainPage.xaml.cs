@@ -247,6 +247,18 @@ namespace SLPatcher
 
         public TcpOscClient tcp = new TcpOscClient();
 
+        /// <summary>
+        /// True while one of this page's ChildWindow dialogs is open.
+        /// </summary>
+        public bool IsModalDialog { get; private set; }
+
+        private void ShowModalDialog(ChildWindow dialog)
+        {
+            IsModalDialog = true;
+            dialog.Closed += (src, e) => IsModalDialog = false;
+            dialog.Show();
+        }
+
         private static String EscapeAllRegex(String input)
         {
             // The backslash comes first so that backslashes added for later characters are not
@@ -340,7 +352,7 @@ namespace SLPatcher
                                 // includes the new selections.
                                 tcp.SendOscMessage("/save_config_xml", "");
                             };
-                            dialog.Show();
+                            ShowModalDialog(dialog);
                         }
                     }
                     catch (Exception e)
@@ -1021,7 +1033,7 @@ namespace SLPatcher
                     dialog.Close();
                 };
 
-                dialog.Show();
+                ShowModalDialog(dialog);
             });
 
             BindHotkey(New, ModifierKeys.None, Key.None, () =>
