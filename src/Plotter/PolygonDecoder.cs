@@ -31,6 +31,9 @@ namespace Plotter
 				.SelectMany(dec => dec)
 				.Where(dec => dec != null)
 				.ToArray();
+			// Constant coordinates are already set, so the polygon gets its points now; one with
+			// no streamed point is shown too.
+			SetPoints();
 		}
 		public static AtomDecoder Create(DependencyObject obj, DependencyProperty prop, object[] pts)
 		{	PolygonDecoder dec = new PolygonDecoder(obj, prop, pts);
@@ -44,7 +47,10 @@ namespace Plotter
 		public override void Decode(byte[] stream, ref int pos)
 		{	foreach (AtomDecoder node in decoders)
 				node.Decode(stream, ref pos);
-			// A new collection is built each frame and assigned as a whole to the Points property.
+			SetPoints();
+		}
+		private void SetPoints()
+		{	// A new collection is built each frame and assigned as a whole to the Points property.
 			PointCollection pts = new PointCollection();
 			foreach (DependencyFloat[] pt in points)
 				pts.Add(new Point(pt[0].Value, pt[1].Value));

@@ -35,12 +35,18 @@ namespace Plotter
 				.SelectMany(dec => dec)
 				.Where(dec => dec != null)
 				.ToArray();
+			// Constant coordinates are already set, so the strip gets its points now; one with no
+			// streamed point is shown too.
+			SetPoints();
 		}
 		//	Operations
 		public override void Decode(byte[] stream, ref int pos)
 		{	foreach (AtomDecoder node in decoders)
 				node.Decode(stream, ref pos);
-			//	Set value from points
+			SetPoints();
+		}
+		private void SetPoints()
+		{	//	Set value from points
 			PointCollection pts = new PointCollection();
 			foreach (DependencyFloat[] pt in points)
 				pts.Add(new Point(pt[0].Value, pt[1].Value));

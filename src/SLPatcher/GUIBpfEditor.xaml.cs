@@ -132,8 +132,8 @@ namespace SLPatcher {
                     break;
             }
             sb.AppendFormat("]");
-            // Edit builds always get the literal list, so editing never assigns an OSC method.
-            if (this.UpdateMode == UpdateType.fix || state.BuildContext == ExpressionBuilderState.BuildContextType.edit) {
+            // Evaluate builds always get the literal list, so evaluating never assigns an OSC method.
+            if (this.UpdateMode == UpdateType.fix || state.BuildContext == ExpressionBuildContext.Evaluate) {
                 return sb.ToString();
             }
             // if this is dynamic, then we expect updates to the OSCMethod
