@@ -496,7 +496,7 @@ namespace SLPatcher
                 }
                 else
                 {
-                    tcp.SendOscMessage(values[0].ToString(), null);
+                    tcp.SendOscMessage(values[0].ToString(), new object[0]);
                 }
 
                 e.Handled = true;

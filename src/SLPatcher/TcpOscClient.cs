@@ -92,6 +92,9 @@ namespace SLPatcher
             {
                 if (e.SocketError != SocketError.Success)
                 {
+                    // A failed send must still release SendDatagram's wait.
+                    self.sendBlock.Set();
+
                     if (self.TCPClient != null) self.TCPClient.Dispose();
 
                     Socket sock = args.sock;
@@ -128,7 +131,7 @@ namespace SLPatcher
             }
             catch (Exception ex)
             {
-                (Application.Current.MainWindow.Content as MainPage).Dispatcher.BeginInvoke(new Action(() =>
+                MainPage.Singleton.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     MessageBox.Show(ex.Message, "Network Error", MessageBoxButton.OK);
                 }));
@@ -226,7 +229,7 @@ namespace SLPatcher
             SendOscMessage(TCPClient, address, items);
         }
 
-        public void SendOscMessages(IEnumerable<Tuple<string, object[]>> Messages)
+        public void SendOscMessages(params Tuple<string, object[]>[] Messages)
         {
             SendDatagram(TCPClient, OsEncoder.EncodeBundle(Messages));
         }
