@@ -11,8 +11,15 @@ namespace SLPatcher
     {
         public event EventHandler<ContainerPreparedEventArgs> ContainerPrepared;
 
-        internal void OnContainerPrepared(TreeViewItemExtended container, object item)
+        /// <summary>
+        /// Joins a container, at any depth, to this tree and reports it.
+        /// </summary>
+        internal void Prepared(DependencyObject element, object item)
         {
+            TreeViewItemExtended container = element as TreeViewItemExtended;
+            if (container == null)
+                return;
+            container.Tree = this;
             if (ContainerPrepared != null)
                 ContainerPrepared(this, new ContainerPreparedEventArgs(container, item));
         }
@@ -30,12 +37,7 @@ namespace SLPatcher
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
-            TreeViewItemExtended container = element as TreeViewItemExtended;
-            if (container != null)
-            {
-                container.Tree = this;
-                OnContainerPrepared(container, item);
-            }
+            Prepared(element, item);
         }
     }
 
@@ -60,12 +62,8 @@ namespace SLPatcher
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
-            TreeViewItemExtended container = element as TreeViewItemExtended;
-            if (container != null && Tree != null)
-            {
-                container.Tree = Tree;
-                Tree.OnContainerPrepared(container, item);
-            }
+            if (Tree != null)
+                Tree.Prepared(element, item);
         }
     }
 }
