@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows;
-using System.Windows.Input;
 using System.Xml;
 
 namespace SLPatcher
