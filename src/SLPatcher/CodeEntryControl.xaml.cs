@@ -66,6 +66,8 @@ namespace SLPatcher
         
         public CodeEntryControl() {
             InitializeComponent();
+            // A closed entry is faded out but would still take the mouse from the canvas beside it.
+            IsEnabledChanged += (src, e) => IsHitTestVisible = IsEnabled;
             var ActualPath = "";
             // Cleared while arrow keys move the selection, so browsing the list does not commit an
             // entry.
