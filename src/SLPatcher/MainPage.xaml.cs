@@ -29,6 +29,10 @@ namespace SLPatcher
         // this object is for non-portable implementations when only one root page can exist
         public static MainPage Singleton = null;
 
+        // PatchNode registers the attached Selected property with MainPage as owner; this names it
+        // on MainPage, so the binding path (local:MainPage.Selected) resolves before any node loads.
+        public static readonly DependencyProperty SelectedProperty = PatchNode.SelectedProperty;
+
         public static HashSet<PatchNode> selection = new HashSet<PatchNode>();
 
         public AudioDevices DeviceInfo = null;
