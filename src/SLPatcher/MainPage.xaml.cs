@@ -496,7 +496,7 @@ namespace SLPatcher
                 // address is sent with no arguments.
                 if (values.Count > 1)
                 {
-                    tcp.SendOscMessage(values[0].ToString(), values.Skip(1));
+                    tcp.SendOscMessage(values[0].ToString(), values.Skip(1).ToArray());
                 }
                 else
                 {
