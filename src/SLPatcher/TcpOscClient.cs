@@ -116,6 +116,15 @@ namespace SLPatcher
                         break;
 
                     case SocketAsyncOperation.Receive:
+                        // No bytes means the server closed the connection, so it is not read again.
+                        if (e.BytesTransferred == 0)
+                        {
+                            args.sock.Dispose();
+                            self.TCPClient = null;
+                            self.TCPInput = null;
+                            self.ConnectionLost(SocketError.Disconnecting);
+                            break;
+                        }
                         self.ProcessReceive(e);
                         self.Listen(args.sock);
                         break;
