@@ -77,8 +77,8 @@ namespace SLPatcher
                 if ((node = anode as ErrorNode) != null)
                 {
                     // Causes are walked before the failure's own node, so nested failures get the
-                    // same opacity as their parent.
-                    if (node is SpecializationFailure)
+                    // same opacity as their parent. A failure read without Causes has none to walk.
+                    if (node is SpecializationFailure && (node as SpecializationFailure).Causes != null)
                         SetErrorIndicator((node as SpecializationFailure).Causes, opacity, new object[]{anode}.Concat(parents));
                     PatchNode pnode = MainPage.Singleton.GetErrorNode(node.SourcePos);
                     if (pnode != null)

@@ -215,7 +215,7 @@ namespace SLPatcher
 
         /// <summary>
         /// Defaults to null, so a failure read without a Causes element has no list, and
-        /// SetErrorIndicator would fail enumerating it.
+        /// SetErrorIndicator skips it.
         /// </summary>
         public static DependencyProperty CausesProperty = DependencyProperty.RegisterAttached("Causes", typeof(List<object>), typeof(SpecializationFailure), new PropertyMetadata(null));
 
