@@ -74,7 +74,7 @@ namespace SLPatcher
         public static object ItemFromContainer(this TreeView treeView, TreeViewItem container)
         {
             // First attempt: Check if the container is one of the root nodes.
-            TreeViewItem Root = (TreeViewItem)treeView.ItemContainerGenerator.ItemFromContainer(container);
+            object Root = treeView.ItemContainerGenerator.ItemFromContainer(container);
             if (Root != null) return Root;
 
             // Second attempt: Check if the container is part of the child nodes.
@@ -87,10 +87,10 @@ namespace SLPatcher
                 TreeViewItem root = (TreeViewItem)parentItemContainerGenerator.ContainerFromItem(item);
                 if (root == null) return null;
 
-                TreeViewItem subresult = (TreeViewItem)root.ItemContainerGenerator.ItemFromContainer(container);
+                object subresult = root.ItemContainerGenerator.ItemFromContainer(container);
                 if (subresult != null) return subresult;
 
-                subresult = ItemFromContainer(root.ItemContainerGenerator, root.Items, container) as TreeViewItem;
+                subresult = ItemFromContainer(root.ItemContainerGenerator, root.Items, container);
                 if (subresult != null) return subresult;
             }
 
