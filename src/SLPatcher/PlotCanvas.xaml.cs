@@ -108,7 +108,6 @@ namespace SLPatcher
                     // UI elements may only be touched on the dispatcher thread, which is why the
                     // plot is rebuilt there.
                     Dispatcher.BeginInvoke(new Action(() => {
-                        Clipboard.SetText(xml);
                         try {
 							Plot.Visibility = Visibility.Collapsed;
 							Plot.Children.Clear();
