@@ -77,8 +77,8 @@ namespace SLPatcher
 				xoff = 128;
 
 			// The sideways offset is flipped so the loop bows outward whichever side the input is
-			// on.
-			if (InputConnection.X > OutputConnection.X)
+			// on: each control point moves away from the other end.
+			if (InputConnection.X < OutputConnection.X)
 				xoff = -xoff;
 
 			var segments = p.Figures[0].Segments;
