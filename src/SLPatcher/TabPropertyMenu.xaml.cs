@@ -45,15 +45,19 @@ namespace SLPatcher
                 (Parent as ChildWindow).Close();
             };
 
+            // OK needs both fields valid; each handler sees only its own field.
+            bool nameValid = true, argsValid = true;
+
             NameEntry.TextChanged += (a, b) =>
             {
                 TextBox entryField = a as TextBox;
 
                 MatchCollection r = MainPage.SymbolRegex.Matches(entryField.Text);
 
-                if (r.Count == 1 && r[0].Index == 0 && r[0].Length == entryField.Text.Length)
+                nameValid = r.Count == 1 && r[0].Index == 0 && r[0].Length == entryField.Text.Length;
+                if (nameValid)
                 {
-                    OKButton.IsEnabled = true;
+                    OKButton.IsEnabled = argsValid;
                     entryField.Foreground = new SolidColorBrush(Color.FromArgb(0xa0, 0xff, 0xff, 0xff));
                 }
                 else
@@ -70,9 +74,10 @@ namespace SLPatcher
 
                 MatchCollection r = MainPage.ArgListValidatorRegex.Matches(ArgEntry.Text);
 
-                if (r.Count == 1 && r[0].Index == 0 && r[0].Length == entryField.Text.Length)
+                argsValid = r.Count == 1 && r[0].Index == 0 && r[0].Length == entryField.Text.Length;
+                if (argsValid)
                 {
-                    OKButton.IsEnabled = true;
+                    OKButton.IsEnabled = nameValid;
                     entryField.Foreground = new SolidColorBrush(Color.FromArgb(0xa0, 0xff, 0xff, 0xff));
                 }
                 else
