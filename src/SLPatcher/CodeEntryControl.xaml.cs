@@ -282,11 +282,11 @@ namespace SLPatcher
         }
 
         private IEnumerable<string> FilterList(string path, string filter) {
-            // Matches the path prefix plus a case-insensitive substring of filter. OrderBy is
-            // stable and the second call takes precedence, so match position sorts first. Among
+            // Matches the path prefix plus a case-insensitive substring of filter after it. OrderBy
+            // is stable and the second call takes precedence, so match position sorts first. Among
             // ties, direct child packages (one trailing ':') come first. For filter "s", "str:"
             // and "sin" come before "abs".
-            return CodeCompletions.Where(s => s.Length > path.Length && s.Substring(0, path.Length).Equals(path) && s.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0).Distinct().OrderBy(s => s.Last()==':' && s.Substring(path.Length).Count(c => c==':')==1?0:1).OrderBy(s => s.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase));
+            return CodeCompletions.Where(s => s.Length > path.Length && s.Substring(0, path.Length).Equals(path) && s.IndexOf(filter, path.Length, StringComparison.CurrentCultureIgnoreCase) >= 0).Distinct().OrderBy(s => s.Last()==':' && s.Substring(path.Length).Count(c => c==':')==1?0:1).OrderBy(s => s.IndexOf(filter, path.Length, StringComparison.CurrentCultureIgnoreCase));
         }
     }
 }
