@@ -122,9 +122,8 @@ namespace SLPatcher {
                     }
                     break;
                 case ControllerType.xy:
-                    // A constant key keeps the collection's own order, because OrderBy is a stable
-                    // sort.
-                    foreach (var pt in BpList.OrderBy((pt) => 0)) {
+                    // Index order, as SendValue sends the points in xy mode.
+                    foreach (var pt in BpList.OrderBy((pt) => pt.Index)) {
                         double x = pt.X * (Right - Left) / BpfColumn.Width.Value + Left;
                         double y = pt.Y * (Bottom - Top) / BpfRow.Height.Value + Top;
                         sb.AppendFormat(CultureInfo.InvariantCulture, "({0:0.00} {1:0.00})", x, y);
