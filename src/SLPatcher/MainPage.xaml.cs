@@ -293,8 +293,11 @@ namespace SLPatcher
                 String basePath = allInputs[0];
 
                 // ServerDatabase is appended to and never cleared, so a repeated /library message
-                // accumulates duplicate completions.
-                ParseXmlDatabase(XmlReader.Create(new StringReader(allInputs[1])), basePath, ServerDatabase);
+                // accumulates duplicate completions. The list is read on the UI thread, so the
+                // parsed entries are added there.
+                List<String> parsed = new List<String>();
+                ParseXmlDatabase(XmlReader.Create(new StringReader(allInputs[1])), basePath, parsed);
+                Dispatcher.BeginInvoke(() => ServerDatabase.AddRange(parsed));
                 return;
             }
             else if (addr == "/set_namespace")
