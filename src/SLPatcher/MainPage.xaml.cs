@@ -391,12 +391,14 @@ namespace SLPatcher
 
             // Any address not handled above goes to a registered subscriber if there is one.
             // Otherwise the decoded payload is echoed to the console. Subscriber exceptions are
-            // reported and not rethrown.
-            if (OscSubscribers.ContainsKey(addr))
+            // reported and not rethrown. The UI thread changes the subscribers, hence the lock.
+            OscRecipient subscriber;
+            lock (OscSubscribers) OscSubscribers.TryGetValue(addr, out subscriber);
+            if (subscriber != null)
             {
                 try
                 {
-                    OscSubscribers[addr].Receive(messageBits, ptr);
+                    subscriber.Receive(messageBits, ptr);
                 }
                 catch (Exception e)
                 {
@@ -559,7 +561,7 @@ namespace SLPatcher
             // Subscribers are dropped before regeneration, because generating expressions may
             // register them again. RegisterOscRecipient would throw on a duplicate address
             // otherwise.
-            OscSubscribers.Clear();
+            lock (OscSubscribers) OscSubscribers.Clear();
 
             // Custom functions are written before the main graph, so the debug map offsets follow
             // the concatenated order.
@@ -1174,7 +1176,7 @@ namespace SLPatcher
         {
             // Throws if the address is already registered. RebuildDSP clears all registrations
             // first.
-            OscSubscribers.Add(address, osc);
+            lock (OscSubscribers) OscSubscribers.Add(address, osc);
         }
 
         private void NewWorkspace()
