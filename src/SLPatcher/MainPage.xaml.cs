@@ -2059,7 +2059,7 @@ namespace SLPatcher
                         {
                             removedChild.Visibility = System.Windows.Visibility.Collapsed;
                         }
-                        cv.IsHitTestVisible = true;
+                        cv.IsHitTestVisible = false;
                     }
                 }
             }
