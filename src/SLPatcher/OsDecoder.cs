@@ -149,8 +149,10 @@ namespace SLPatcher
                 }
             }
 
-            // An unclosed '[' leaves its list on the stack, and only the innermost list is
-            // returned.
+            // An unclosed '[' makes the whole message invalid, as an unopened ']' does.
+            if (lists.Count > 1)
+                return null;
+
             if (lists.Peek().Count == 1)
                 return lists.Peek()[0];
 
