@@ -46,10 +46,10 @@ namespace SLPatcher
             // Rewrite references
             foreach (PatchSocket socket in OutputSockets.Children.OfType<PatchSocket>().Where(s => s.Type == PatchSocket.SocketType.Output))
             {
-                Regex rexMDLD = new Regex(@"\b" + Regex.Escape(socket.Label) + @"\b");
+                Regex labelRegex = new Regex(@"\b" + Regex.Escape(socket.Label) + @"\b");
                 string sockExpr = UseArgs ? socket.Label : String.Format("tie{0}-{1}", uid, socket.Label);
 
-                Program = rexMDLD.Replace(Program, (s) => { return sockExpr; });
+                Program = labelRegex.Replace(Program, (s) => { return sockExpr; });
                 Program.Replace(socket.Label, sockExpr);
 
                 state.KnownExpressions[socket] = sockExpr;
