@@ -89,12 +89,12 @@ namespace SLPatcher
                 }
             };
             TextEntry.TextChanged += delegate(object src, TextChangedEventArgs e) {
-                TextBox astx = src as TextBox;
+                TextBox textBox = src as TextBox;
                 var path = "";
                 
                 // Takes the token under the caret, including path and prefix punctuation, and cuts
                 // it at the first space, ')' or ']'.
-                var Text = astx.Text.Substring(SeekBack(astx.Text, astx.SelectionStart, ":#=><@$".ToCharArray()));
+                var Text = textBox.Text.Substring(SeekBack(textBox.Text, textBox.SelectionStart, ":#=><@$".ToCharArray()));
 
                 if (Text.IndexOfAny(" )]".ToCharArray()) >= 0) {
                     Text = Text.Substring(0, Text.IndexOfAny(" )]".ToCharArray()));
