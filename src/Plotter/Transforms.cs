@@ -27,11 +27,11 @@ namespace Plotter {
 
         public override Node Clone()
         {
-            var gg = new Translate();
+            var clone = new Translate();
             // Only the children get a Clone; pt is assigned as it is.
-            gg.pt = pt;
-            gg.children = children.Clone();
-            return gg;
+            clone.pt = pt;
+            clone.children = children.Clone();
+            return clone;
         }
     }
 
@@ -59,10 +59,10 @@ namespace Plotter {
 
         public override Node Clone( )
         {
-            var gg = new Rotate();
+            var clone = new Rotate();
             // The clone always has exactly the two positional entries, whatever the original held.
-            gg.contents = new object[] { contents[0], (contents[1] as Children).Clone() };
-            return gg;
+            clone.contents = new object[] { contents[0], (contents[1] as Children).Clone() };
+            return clone;
         }
     }
 
@@ -83,10 +83,10 @@ namespace Plotter {
 
         public override Node Clone()
         {
-            var gg = new Scale();
-            gg.sz = sz;
-            gg.children = children.Clone();
-            return gg;
+            var clone = new Scale();
+            clone.sz = sz;
+            clone.children = children.Clone();
+            return clone;
         }
     }
 }
