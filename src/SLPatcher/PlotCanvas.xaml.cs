@@ -100,8 +100,8 @@ namespace SLPatcher
 			object res = OsDecoder.DecodeBinary(msg, offset);
 			if (res is string) {
 				string xml = res as string;
-                var dcs = new System.Xml.Serialization.XmlSerializer(typeof(Plotter.Viewport));
-                var vp = dcs.Deserialize(XmlReader.Create(new StringReader(xml))) as Plotter.Viewport;
+                var serializer = new System.Xml.Serialization.XmlSerializer(typeof(Plotter.Viewport));
+                var vp = serializer.Deserialize(XmlReader.Create(new StringReader(xml))) as Plotter.Viewport;
                 if (vp != null) {
 					decoder = new ViewportDecoder(vp);
 					MainPage.Singleton.RegisterOscRecipient(path,  decoder);
