@@ -532,11 +532,11 @@ namespace SLPatcher
                 //Divide the line into segments to hit-test roughly every unit of length along it
                 double cutDx = CableCutter.X2 - CableCutter.X1;
                 double cutDy = CableCutter.Y2 - CableCutter.Y1;
-                double NormalCuttingDuration = Math.Sqrt(cutDx * cutDx + cutDy * cutDy);
+                double cutLength = Math.Sqrt(cutDx * cutDx + cutDy * cutDy);
                 // The cut line is sampled about once per unit of length. For example, a 200-unit
                 // stroke gives a step of 1/200, which is 200 hit tests. A zero-length stroke makes
                 // the step infinite, so only t = 0 is tested.
-                for (double t = 0; t < 1; t += 1 / NormalCuttingDuration)
+                for (double t = 0; t < 1; t += 1 / cutLength)
                 {
 
 
@@ -755,16 +755,16 @@ namespace SLPatcher
                             // down, summed, and halves for every 100 pixels up and left. For
                             // example, a drag of +60 in X and +40 in Y gives 2^1 = 2.
                             double factor = Math.Pow(2, ((pt.X + pt.Y) - (ZoomOrigin.X + ZoomOrigin.Y)) / 100);
-                            double ns0 = ZoomStart.X; double ns1 = ZoomStart.Y;
-                            double newX = ns0 * factor; //We want a uniform scale (no warping)
+                            double startScaleX = ZoomStart.X; double startScaleY = ZoomStart.Y;
+                            double newX = startScaleX * factor; //We want a uniform scale (no warping)
                             //let the factor inform us, cap the zoom out if it gets too small OR too large
-                            if (newX < 0.25) { newX = 0.25; factor = newX / ns0; }
-                            if (newX > 4) { newX = 4; factor = newX / ns0; }
+                            if (newX < 0.25) { newX = 0.25; factor = newX / startScaleX; }
+                            if (newX > 4) { newX = 4; factor = newX / startScaleX; }
                             // newY reuses the factor already clamped for X, so both axes stay
                             // equal when they started equal.
-                            double newY = ns1 * factor;
-                            if (newY < 0.25) { newY = 0.25; factor = newY / ns1; }
-                            if (newY > 4) { newY = 4; factor = newY / ns1; }
+                            double newY = startScaleY * factor;
+                            if (newY < 0.25) { newY = 0.25; factor = newY / startScaleY; }
+                            if (newY > 4) { newY = 4; factor = newY / startScaleY; }
                             SetZoomLevel(newX, newY, factor, ZoomStart, PanStart, DragStart);
                         }
                         else
