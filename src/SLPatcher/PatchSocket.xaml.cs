@@ -118,10 +118,10 @@ namespace SLPatcher{
 					GeneralTransform xform = TransformToVisual(canvas);
 					CanvasPoint = xform.Transform(localPoint);
 				} catch (ArgumentException) {
-                        var x = from e in VisualLinq.VisualAncestors(this).OfType<Canvas>() select e;
-                        if (x.Any<Canvas>()) 
+                        var canvases = VisualLinq.VisualAncestors(this).OfType<Canvas>();
+                        if (canvases.Any()) 
                         {
-                            canvas = x.First<Canvas>();
+                            canvas = canvases.First();
                         } else {
 						canvas = null;
 					}
@@ -135,9 +135,9 @@ namespace SLPatcher{
 
         // expression building
         public string BuildExpression(ExpressionBuilderState state, ExpressionBuilder from) {
-            if (Connections.Any<Tuple<PatchSocket, PatchCable>>()) {
+            if (Connections.Any()) {
                 // An input takes at most one cable; a second connection is an error, not a choice.
-                if (Connections.Skip<Tuple<PatchSocket, PatchCable>>(1).Any<Tuple<PatchSocket, PatchCable>>()) {
+                if (Connections.Skip(1).Any()) {
                     throw new Exception("Too many connections from input socket");
                 }
                 PatchNode node = Connections[0].Item1.CanvasNode;
@@ -145,7 +145,7 @@ namespace SLPatcher{
                 // queued so it is built later instead of recursing here.
                 if (OutOfOrder) {
                     if (!state.KnownExpressions.ContainsKey(node)) {
-                        state.KnownExpressions.Add(node, "rtmpvar" + state.GetUID().ToString());
+                        state.KnownExpressions.Add(node, "rtmpvar" + state.GetUID());
                         state.OutOfOrder.Add(Tuple.Create<ExpressionBuilder, ExpressionBuilder>(node, this));
                     }
                     return state.KnownExpressions[node];
