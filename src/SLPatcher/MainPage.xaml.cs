@@ -1661,12 +1661,12 @@ namespace SLPatcher
 
                 PatchNode tupleContents = ParseFromExpression(tup, Known);
 
-                var uh = tupleContents.RootNode.Tokens.Children.OfType<DetachableExpr>().ToList();
-                foreach (var n2 in uh)
+                var detachables = tupleContents.RootNode.Tokens.Children.OfType<DetachableExpr>().ToList();
+                foreach (var detachable in detachables)
                 {
-                    tupleContents.RootNode.Tokens.Children.Remove(n2);
+                    tupleContents.RootNode.Tokens.Children.Remove(detachable);
 
-                    tupleRoot.Tokens.Children.Add(n2);
+                    tupleRoot.Tokens.Children.Add(detachable);
                 }
                 tupleRoot.AddExtendingInputSocket(tupleRoot.templateName);
 
@@ -1937,9 +1937,7 @@ namespace SLPatcher
                         // so each key is consumed once.
                         if (KnownNodes != null && KnownNodes.ContainsKey(bracketContents))
                         {
-                            var getFirstDirtyHack = KnownNodes[bracketContents];
-
-                            expression.RootNode.Tokens.Children.Add((getFirstDirtyHack as UIElement));
+                            expression.RootNode.Tokens.Children.Add(KnownNodes[bracketContents] as UIElement);
 
                             KnownNodes.Remove(bracketContents);
                         }
