@@ -593,14 +593,14 @@ namespace SLPatcher
         private void AddFunctionTab(string name, string arglist)
         {
             PatchCanvas newCanvas = new PatchCanvas();
-            TabItem pm = new TabItem() { Header = name, Content = newCanvas, Style = Application.Current.Resources["CanvasTabItemStyle"] as Style, Tag = arglist };
+            TabItem tab = new TabItem() { Header = name, Content = newCanvas, Style = Application.Current.Resources["CanvasTabItemStyle"] as Style, Tag = arglist };
 
-            WorkspaceTabs.Items.Add(pm);
+            WorkspaceTabs.Items.Add(tab);
 
             if (FocusManager.GetFocusedElement() != PatchCanvasKeyInput)
-                pm.BorderBrush = LostFocusBorder;
+                tab.BorderBrush = LostFocusBorder;
                             
-            WorkspaceTabs.SelectedItem = pm;
+            WorkspaceTabs.SelectedItem = tab;
 
             // The name and arglist are inserted raw into "@Tie(...)". An arglist that fails to
             // parse makes ParseFromExpression return null, and the code below then throws.
@@ -1489,15 +1489,15 @@ namespace SLPatcher
         {
             foreach (var n in selection)
             {
-                foreach (var @in in n.RootNode.Tokens.Children.OfType<ExpressionNode>())
+                foreach (var expr in n.RootNode.Tokens.Children.OfType<ExpressionNode>())
                 {
-                    if (@in.Tokens.Orientation == Orientation.Horizontal)
+                    if (expr.Tokens.Orientation == Orientation.Horizontal)
                     {
-                        @in.Tokens.Orientation = Orientation.Vertical;
+                        expr.Tokens.Orientation = Orientation.Vertical;
                     }
                     else
                     {
-                        @in.Tokens.Orientation = Orientation.Horizontal;
+                        expr.Tokens.Orientation = Orientation.Horizontal;
                     }
                 }
             }
