@@ -50,7 +50,7 @@ namespace SLPatcher
 
         public static Regex outOfOrderKeywords = new Regex(@"\b((z-1)|(rbuf)|(cbuf)|(rcbuf)|(rcsbuf))");
 
-        public static Regex SymbolRegex = new Regex((@"(?<Symbol>[A-Za-z]+[A-Za-z0-9\-+?!.]*)"));
+        public static Regex SymbolRegex = new Regex(@"(?<Symbol>[A-Za-z]+[A-Za-z0-9\-+?!.]*)");
 
         public static Regex ArgListValidatorRegex = new Regex(@"([A-Za-z]+[A-Za-z0-9\-+?!.]*\s*){1,}");
 
@@ -823,7 +823,7 @@ namespace SLPatcher
                     char code = e.Text[0];
                     // Only these characters open the code entry, seeded with the typed character.
                     // Other keys are left to normal handling.
-                    if (char.IsLetterOrDigit(code) || code == '(' || code == ')' || code == ')' || code == '[' || code == ']' || code == '#' || code == '\'' || code == '"' || code == '+' || code == '-' || code == '/' || code == '*' || code == '>' || code == '<' || code == '=' || code == '@')
+                    if (char.IsLetterOrDigit(code) || code == '(' || code == ')' || code == '[' || code == ']' || code == '#' || code == '\'' || code == '"' || code == '+' || code == '-' || code == '/' || code == '*' || code == '>' || code == '<' || code == '=' || code == '@')
                     {
                         UpdateCompletions(CodeEntry.CodeCompletions);
                         // The entry box is offset 32 pixels up and left of the pointer.
@@ -890,7 +890,7 @@ namespace SLPatcher
                         // evaluated node is shifted to its place in the total text.
                         int offset = total.Length;
                         total.Append(state.Program);
-                        GotoErrorMap.AddRange(AnnotateFunction(offset, state).ToList());
+                        GotoErrorMap.AddRange(AnnotateFunction(offset, state));
                                               
                         // "}}" in the format string emits a single "}" that closes the wrapper
                         // function.
@@ -1602,24 +1602,22 @@ namespace SLPatcher
 
         private void AlignSize(IEnumerable<Resizable> elements, bool isWidth)
         {
-            IEnumerable<Resizable> withSize = elements;
-
             if (isWidth)
             {
                 // The reference is the element that is leftmost on screen, for both width and
                 // height. An empty selection throws here.
-                double width = withSize.OrderBy(e => 
+                double width = elements.OrderBy(e => 
                     (e as UIElement).TransformToVisual(null).Transform(new Point(0,0)).X).First().AdjustableWidth;
-                foreach (var e in withSize)
+                foreach (var e in elements)
                 {
                     e.AdjustableWidth = width;
                 }
             }
             else
             {
-                double height = withSize.OrderBy(e => 
+                double height = elements.OrderBy(e => 
                     (e as UIElement).TransformToVisual(null).Transform(new Point(0,0)).X).First().AdjustableHeight;
-                foreach (var e in withSize)
+                foreach (var e in elements)
                 {
                     e.AdjustableHeight = height;
                 }
@@ -1632,7 +1630,6 @@ namespace SLPatcher
 
         public static PatchSocket AddInputSocket(PatchNode newNode, string label)
         {
-            ExpressionNode root = newNode.RootNode;
             PatchSocket sock = new PatchSocket { Type = PatchSocket.SocketType.Input, Label = label };
             // The label is raised 20 pixels above the socket. The socket is not added to the node;
             // callers insert it where they need it.
