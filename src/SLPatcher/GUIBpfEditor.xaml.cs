@@ -234,8 +234,7 @@ namespace SLPatcher {
                     // The Tag holds the point being edited. A null Tag means no prompt is open, so
                     // Enter does nothing.
                     if (e.Key == Key.Enter && CoordinatePrompt.Tag != null) {
-                        string ip = CoordinatePrompt.Text;
-                        var fields = ip.Split(',');
+                        var fields = CoordinatePrompt.Text.Split(',');
                         // Input must be exactly "x,y". Each half that fails to parse leaves that
                         // axis unchanged.
                         if (fields.Count() == 2) {
@@ -606,9 +605,7 @@ namespace SLPatcher {
         }
         
         private void CoordinatePrompt_KeyDown(object sender, KeyEventArgs e) {
-            if (e.Key == Key.Enter) {
-                var pos = CoordinatePrompt.Text.Split(',').Count();
-            }
+            // Enter is taken by the KeyDown handler that the constructor adds.
         }
 
         private void CoordinatePrompt_LostFocus(object sender, RoutedEventArgs e) {
