@@ -52,7 +52,7 @@ namespace Plotter
 				pts.Add(new Point(pt[0].Value, pt[1].Value));
 			SetValue(pts);
 		}
-		//	Returns null if decoder decoder has no valid points
+		//	Returns null if the decoder has no valid points
 		public static AtomDecoder Create(DependencyObject obj, DependencyProperty prop, object[] pts)
 		{	TStripDecoder dec = new TStripDecoder(obj, prop, pts);
 			// A strip whose points are all constant gets no decoder.

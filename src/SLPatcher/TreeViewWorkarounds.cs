@@ -25,7 +25,7 @@ namespace SLPatcher
 
                 if (condition(root)) return root;
 
-                // check tthe root's subnodes
+                // check the root's subnodes
                 var visualFind = FindContainer(root.ItemContainerGenerator, root.Items, condition);
                 if (visualFind != null) return visualFind;
             }
