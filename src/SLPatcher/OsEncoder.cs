@@ -26,13 +26,13 @@ namespace SLPatcher
         {
             byte[] stringBytes = System.Text.Encoding.UTF8.GetBytes(str);
             encodedBytes.Write(stringBytes, 0, stringBytes.Length);
-            encodedBytes.WriteByte((byte)0);
+            encodedBytes.WriteByte(0);
 
             // Align to a 32 bit boundary
             int numPaddingBytes;
             for (numPaddingBytes = stringBytes.Length + 1; (numPaddingBytes & 3) > 0; numPaddingBytes++)
             {
-                encodedBytes.WriteByte((byte)0);
+                encodedBytes.WriteByte(0);
             }
         }
 
@@ -79,8 +79,7 @@ namespace SLPatcher
             else if (obj.GetType() == typeof(String))
             {
                 tags.WriteByte((byte)'s');
-                String str = (obj as String);
-                OSCEncode(data, str);
+                OSCEncode(data, obj as String);
                 return;
             }
             else if (obj.GetType() == typeof(bool))
@@ -199,10 +198,10 @@ namespace SLPatcher
 
             // This is the terminator of the tag string, padded with zeros to a multiple of 4, so
             // ",if" takes 4 bytes.
-            binaryArray.WriteByte((byte)0);
+            binaryArray.WriteByte(0);
             while ((binaryArray.Length & 3) != 0)
             {
-                binaryArray.WriteByte((byte)0);
+                binaryArray.WriteByte(0);
             }
 
             binaryArray.Write(data.GetBuffer(), 0, (int)data.Length);
