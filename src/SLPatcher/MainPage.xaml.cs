@@ -268,9 +268,9 @@ namespace SLPatcher
             // The backslash comes first so that backslashes added for later characters are not
             // escaped again. The device name is sent as a regex pattern that matches itself
             // literally.
-            String rs = @"\[^$.|?*+()";
+            String regexSpecials = @"\[^$.|?*+()";
 
-            foreach (var o in rs)
+            foreach (var o in regexSpecials)
             {
                 input = input.Replace(o.ToString(), @"\" + o.ToString());
             }
@@ -1360,8 +1360,8 @@ namespace SLPatcher
                     UIElement content = tab.Content as UIElement;
                     if (content != null)
                     {
-                        PatchCanvas cV = content as PatchCanvas;
-                        if (cV != null)
+                        PatchCanvas canvas = content as PatchCanvas;
+                        if (canvas != null)
                         {
                             save.Writer.WriteStartElement("Canvas");
                             save.Writer.WriteAttributeString("Title", tab.Header.ToString());
@@ -1370,7 +1370,7 @@ namespace SLPatcher
                             if (tab.Tag != null)
                                 save.Writer.WriteAttributeString("Args", tab.Tag.ToString());
 
-                            CanvasToXml(cV, save);
+                            CanvasToXml(canvas, save);
 
                             save.Writer.WriteEndElement();
                         }
@@ -1573,10 +1573,10 @@ namespace SLPatcher
                 double end = (double)ordered.Last().GetValue(coord);
                 // n nodes take n−1 equal gaps between the current extremes. Nodes at 0, 10 and 100
                 // become 0, 50 and 100. The extremes stay fixed.
-                double nodeOffset = ordered.Count() - 1;
+                double gapCount = ordered.Count() - 1;
                 for (int ix = 0; ix < ordered.Count(); ix++)
                 {
-                    double normalized = ix / nodeOffset;
+                    double normalized = ix / gapCount;
                     double transformed = start + normalized * (end - start);
                     ordered.ElementAt(ix).SetValue(coord, transformed);
                 }
@@ -2023,11 +2023,11 @@ namespace SLPatcher
             {
                 foreach (var node in (tab.Content as UIElement).VisualDescendants().OfType<TieNode>())
                 {
-                    var root = node.VisualDescendants().OfType<Expr>().ToArray();
+                    var exprs = node.VisualDescendants().OfType<Expr>().ToArray();
                     // Only Tie nodes whose sole text is "arg" are function signatures. Their
                     // outputs become "$" placeholders: name($a $b). A signature with no outputs
                     // makes Substring(1) throw.
-                    if (root.Count() == 1 && root.First().Text == "arg")
+                    if (exprs.Count() == 1 && exprs.First().Text == "arg")
                     {
                         StringBuilder args = new StringBuilder();
                         foreach (var o in node.OutputSockets.Children.OfType<PatchSocket>())
