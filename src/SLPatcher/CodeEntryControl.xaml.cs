@@ -102,11 +102,11 @@ namespace SLPatcher
 
                 // Splits at the last ':'. For "math:si", path is "math:", Text is "si" and the
                 // label is "[MATH]".
-                var lst = Text.LastIndexOf(':');
-                if (lst >= 0) {
-                    path = Text.Substring(0, lst + 1);
-                    Text = Text.Substring(lst + 1);
-                    PackagePath.Text = '[' + path.Substring(0, lst).ToUpper() + ']';
+                var lastColon = Text.LastIndexOf(':');
+                if (lastColon >= 0) {
+                    path = Text.Substring(0, lastColon + 1);
+                    Text = Text.Substring(lastColon + 1);
+                    PackagePath.Text = '[' + path.Substring(0, lastColon).ToUpper() + ']';
 				} else {
 				    if (Text.Length > 0) {
         					 if (Text[0] == '@') {
